@@ -37,10 +37,15 @@ namespace InstallPrepTool.Tests
             return Path.Combine(root, path);
         }
 
-        // Writes a key as Mono's registry store keeps it: a folder with a values.xml.
+        // Mono's registry store keeps each key as a folder, its values in a values.xml.
+        private string RegistryFolder(string key)
+        {
+            return Path.Combine(InRoot("registry/LocalMachine"), key.ToLower().Replace('\\', '/'));
+        }
+
         private void AddRegistryKey(string key, params string[] namesAndValues)
         {
-            var folder = Path.Combine(InRoot("registry/LocalMachine"), key.ToLower().Replace('\\', '/'));
+            var folder = RegistryFolder(key);
             Directory.CreateDirectory(folder);
             var values = "";
             for (int i = 0; i < namesAndValues.Length; i += 2)
@@ -52,7 +57,7 @@ namespace InstallPrepTool.Tests
 
         private bool RegistryKeyExists(string key)
         {
-            return Directory.Exists(Path.Combine(InRoot("registry/LocalMachine"), key.ToLower().Replace('\\', '/')));
+            return Directory.Exists(RegistryFolder(key));
         }
 
         private void AddProduct(string code, string displayName, string uninstallCode)
