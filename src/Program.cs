@@ -205,11 +205,17 @@ namespace InstallPrepTool
                     if (relevantInstallations.Contains(displayName) || displayName.Contains("Killer"))
                     {
                         Console.WriteLine("Detected \"{0}\" is installed. Cleanup will be performed", displayName);
-                        // The uninstall string is cut at spaces, and only the first two pieces are
-                        // used. For example, "MsiExec.exe /X{code}" becomes the file MsiExec.exe
-                        // with arguments "/X{code} /qn REBOOT=ReallySuppress". These are msiexec
-                        // switches for a silent run with no reboot.
+                        // The file name is the quoted part of the uninstall string, or else what
+                        // stands before its first space; the rest are its arguments. For example,
+                        // "MsiExec.exe /X{code}" becomes the file MsiExec.exe with arguments
+                        // "/X{code} /qn REBOOT=ReallySuppress". These msiexec switches for a silent
+                        // run with no reboot are added for MsiExec alone.
                         var uninstallCommand = subKey.GetValue(IS_INSTALLED_UNINSTALL).ToString();
+                        var fileEnd = uninstallCommand.StartsWith("\"") ? uninstallCommand.IndexOf('"', 1) + 1 : uninstallCommand.IndexOf(' ');
+                        if (fileEnd <= 0)
+                        {
+                            fileEnd = uninstallCommand.Length;
+                        }
 
                         Process process = new Process();
                         ProcessStartInfo startInfo = new ProcessStartInfo();
@@ -219,13 +225,25 @@ namespace InstallPrepTool
                         startInfo.UseShellExecute = true;
                         startInfo.RedirectStandardOutput = false;
                         Console.WriteLine(startInfo.FileName + startInfo.Arguments);
-                        startInfo.FileName = uninstallCommand.Split(' ')[0];
-                        startInfo.Arguments = uninstallCommand.Split(' ')[1] + " /qn REBOOT=ReallySuppress";
+                        startInfo.FileName = uninstallCommand.Substring(0, fileEnd).Trim('"');
+                        startInfo.Arguments = uninstallCommand.Substring(fileEnd).Trim();
+                        if (Path.GetFileNameWithoutExtension(startInfo.FileName).Equals("MsiExec", StringComparison.OrdinalIgnoreCase))
+                        {
+                            startInfo.Arguments += " /qn REBOOT=ReallySuppress";
+                        }
                         process.StartInfo = startInfo;
                         process.Start();
                         // Waiting for each uninstaller to exit makes them run one at a time. It
                         // also ensures all of them have finished before Main calls Clean.
-                        process.WaitForInputIdle();
+                        // An uninstaller that has already exited, or has no window, has no input
+                        // idle state to wait for.
+                        try
+                        {
+                            process.WaitForInputIdle();
+                        }
+                        catch (InvalidOperationException)
+                        {
+                        }
                         process.WaitForExit();
                     }
                 }

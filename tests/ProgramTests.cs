@@ -65,6 +65,15 @@ namespace InstallPrepTool.Tests
             AddRegistryKey(UNINSTALL + "\\" + code, "DisplayName", displayName, "UninstallString", "MsiExec.exe /X" + uninstallCode);
         }
 
+        // An uninstaller that isn't MsiExec: a script that notes the arguments it was run with.
+        private string AddUninstaller(string path)
+        {
+            Directory.CreateDirectory(Path.GetDirectoryName(InRoot(path)));
+            File.WriteAllText(InRoot(path), "#!/bin/sh\necho \"[$*]\" >> args.txt\n");
+            Process.Start("chmod", "+x \"" + InRoot(path) + "\"").WaitForExit();
+            return InRoot(path);
+        }
+
         private int Run(params string[] args)
         {
             var startInfo = new ProcessStartInfo("mono", "\"" + Path.Combine(BIN, "InstallPrepTool.exe") + "\" '" + String.Join("' '", args) + "'");
@@ -100,11 +109,16 @@ namespace InstallPrepTool.Tests
             AddProduct("{11111111-1111-1111-1111-111111111111}", "Killer Network Manager", "{11111111-1111-1111-1111-111111111111}");
             AddProduct("{22222222-2222-2222-2222-222222222222}", "Acme Killer Toolbox", "{22222222-2222-2222-2222-222222222222}");
             AddProduct("{33333333-3333-3333-3333-333333333333}", "Other Product", "{33333333-3333-3333-3333-333333333333}");
+            // A quoted path with spaces, and a bare path, run as written, with no msiexec switches.
+            AddRegistryKey(UNINSTALL + "\\AcmeKillerTools", "DisplayName", "Acme Killer Tools", "UninstallString", "\"" + AddUninstaller("Killer Uninstaller/uninst") + "\" /S");
+            AddRegistryKey(UNINSTALL + "\\AcmeKillerLite", "DisplayName", "Acme Killer Lite", "UninstallString", AddUninstaller("uninst"));
 
             Assert.Equal(0, Run("LOG=logs\\prep.txt"));
             Assert.False(RegistryKeyExists(UNINSTALL + "\\{11111111-1111-1111-1111-111111111111}"));
             Assert.False(RegistryKeyExists(UNINSTALL + "\\{22222222-2222-2222-2222-222222222222}"));
             Assert.True(RegistryKeyExists(UNINSTALL + "\\{33333333-3333-3333-3333-333333333333}"));
+            Assert.Contains("[/S]\n", File.ReadAllText(InRoot("args.txt")));
+            Assert.Contains("[]\n", File.ReadAllText(InRoot("args.txt")));
             Assert.Contains("No installations appear to be present. Starting cleanup...", log);
         }
 
