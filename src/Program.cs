@@ -202,7 +202,8 @@ namespace InstallPrepTool
                     
                     // Any entry whose name contains "Killer" is also uninstalled, even if it is
                     // not on the list.
-                    if (relevantInstallations.Contains(displayName) || displayName.Contains("Killer"))
+                    // An entry without an UninstallString can't be uninstalled and is left for Clean.
+                    if ((relevantInstallations.Contains(displayName) || displayName.Contains("Killer")) && subKey.GetValue(IS_INSTALLED_UNINSTALL) != null)
                     {
                         Console.WriteLine("Detected \"{0}\" is installed. Cleanup will be performed", displayName);
                         // The file name is the quoted part of the uninstall string, or else what

@@ -126,6 +126,8 @@ namespace InstallPrepTool.Tests
         public void ListedProductThatStaysRegisteredStopsTheCleanup()
         {
             AddProduct("{11111111-1111-1111-1111-111111111111}", "Killer Network Manager", "{99999999-9999-9999-9999-999999999999}");
+            // An entry with no UninstallString can't be uninstalled, and stays registered too.
+            AddRegistryKey(UNINSTALL + "\\{44444444-4444-4444-4444-444444444444}", "DisplayName", "Killer Network Manager");
             Directory.CreateDirectory(InRoot("pf/Killer Networking/Killer Network Manager"));
 
             // -1, as a Unix exit status shows it.
