@@ -111,10 +111,10 @@ namespace InstallPrepTool
             var relevantInstallations = new List<string>(DISPLAY_NAMES_TO_CHECK);
             relevantInstallations.Sort();
 
-            // This uses the process's default registry view, unlike UninstallFromReg, which picks
-            // the view by OS bitness. The first listed name found makes Clean return RETURN_ERROR
-            // with no cleanup done.
-            var registryKey = Microsoft.Win32.RegistryKey.OpenBaseKey(Microsoft.Win32.RegistryHive.LocalMachine, Microsoft.Win32.RegistryView.Default);
+            // This picks the registry view by OS bitness, as uninstall_stranded does, so it checks
+            // the key that the uninstallers were run from. The first listed name found makes Clean
+            // return RETURN_ERROR with no cleanup done.
+            var registryKey = Microsoft.Win32.RegistryKey.OpenBaseKey(Microsoft.Win32.RegistryHive.LocalMachine, Environment.Is64BitOperatingSystem ? Microsoft.Win32.RegistryView.Registry64 : Microsoft.Win32.RegistryView.Registry32);
             registryKey = registryKey.OpenSubKey(IS_INSTALLED_REGISTRY_BASE);
 
             foreach (var subKeyName in registryKey.GetSubKeyNames())
