@@ -133,7 +133,9 @@ namespace InstallPrepTool
                         return RETURN_ERROR;
                     }
                 }
+                subKey.Close();
             }
+            registryKey.Close();
 
             Console.WriteLine("No installations appear to be present. Starting cleanup...");
 
@@ -225,13 +227,13 @@ namespace InstallPrepTool
                         startInfo.Verb = "runas";
                         startInfo.UseShellExecute = true;
                         startInfo.RedirectStandardOutput = false;
-                        Console.WriteLine(startInfo.FileName + startInfo.Arguments);
                         startInfo.FileName = uninstallCommand.Substring(0, fileEnd).Trim('"');
                         startInfo.Arguments = uninstallCommand.Substring(fileEnd).Trim();
                         if (Path.GetFileNameWithoutExtension(startInfo.FileName).Equals("MsiExec", StringComparison.OrdinalIgnoreCase))
                         {
                             startInfo.Arguments += " /qn REBOOT=ReallySuppress";
                         }
+                        Console.WriteLine(startInfo.FileName + " " + startInfo.Arguments);
                         process.StartInfo = startInfo;
                         process.Start();
                         // Waiting for each uninstaller to exit makes them run one at a time. It
@@ -246,9 +248,12 @@ namespace InstallPrepTool
                         {
                         }
                         process.WaitForExit();
+                        process.Close();
                     }
                 }
+                subKey.Close();
             }
+            registryKey.Close();
         }
     }
 }
