@@ -29,7 +29,9 @@ namespace Talvavan.InstallUtilities
             int removed = 0;
             foreach (var subKeyName in classKey.GetSubKeyNames())
             {
-                var driverDesc = classKey.OpenSubKey(subKeyName).GetValue(DRIVER_DESC, "").ToString();
+                var subKey = classKey.OpenSubKey(subKeyName);
+                var driverDesc = subKey.GetValue(DRIVER_DESC, "").ToString();
+                subKey.Close();
                 if (verbose)
                 {
                     logger.Log("Checking component {0}: {1}", subKeyName, driverDesc);
@@ -41,6 +43,7 @@ namespace Talvavan.InstallUtilities
                     removed++;
                 }
             }
+            classKey.Close();
             return removed;
         }
 
