@@ -69,13 +69,13 @@ namespace InstallPrepTool
                     if (argValue.StartsWith(LOG_ARG))
                     {
                         string[] ssArray = new string[] { LOG_ARG };
-                        // Subtracting 4, the length of "LOG=", turns the last backslash position
+                        // Subtracting the length of "LOG=" turns the last backslash position
                         // into a Substring length. For example, "LOG=C:\logs\prep.txt" has
                         // startIndex 4 and its last backslash at 11, so endIndex is 7 and the
                         // directory is Substring(4,7), "C:\logs". With no backslash, endIndex goes
                         // negative and the folder is not created.
                         var startIndex = argValue.IndexOf("=") + 1;
-                        var endIndex = argValue.LastIndexOf("\\") - 4;
+                        var endIndex = argValue.LastIndexOf("\\") - LOG_ARG.Length;
                         if (startIndex > 0 && endIndex > 0)
                         {
                             String TempPath = argValue.Substring(startIndex, endIndex);
