@@ -78,10 +78,10 @@ namespace InstallPrepTool
                         var endIndex = argValue.LastIndexOf("\\") - LOG_ARG.Length;
                         if (startIndex > 0 && endIndex > 0)
                         {
-                            String TempPath = argValue.Substring(startIndex, endIndex);
-                            if (!Directory.Exists(TempPath))
+                            String logFolder = argValue.Substring(startIndex, endIndex);
+                            if (!Directory.Exists(logFolder))
                             {
-                                Directory.CreateDirectory(TempPath);
+                                Directory.CreateDirectory(logFolder);
                             }
                         }
                         // Splitting on "LOG=" with empty entries removed leaves the file path as
