@@ -68,7 +68,6 @@ namespace InstallPrepTool
                     var argValue = arg.Trim();
                     if (argValue.StartsWith(LOG_ARG))
                     {
-                        string[] ssArray = new string[] { LOG_ARG };
                         // Subtracting the length of "LOG=" turns the last backslash position
                         // into a Substring length. For example, "LOG=C:\logs\prep.txt" has
                         // startIndex 4 and its last backslash at 11, so endIndex is 7 and the
@@ -87,7 +86,7 @@ namespace InstallPrepTool
                         // Splitting on "LOG=" with empty entries removed leaves the file path as
                         // the first element. After SetOut, every later Console.WriteLine goes to
                         // that file.
-                        TextWriter tw = new StreamWriter(argValue.Split(ssArray, StringSplitOptions.RemoveEmptyEntries)[0]);
+                        TextWriter tw = new StreamWriter(argValue.Split(new string[] { LOG_ARG }, StringSplitOptions.RemoveEmptyEntries)[0]);
                         Console.SetOut(tw);
                     }
                     else
