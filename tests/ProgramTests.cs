@@ -117,8 +117,9 @@ namespace InstallPrepTool.Tests
             Assert.False(RegistryKeyExists(UNINSTALL + "\\{11111111-1111-1111-1111-111111111111}"));
             Assert.False(RegistryKeyExists(UNINSTALL + "\\{22222222-2222-2222-2222-222222222222}"));
             Assert.True(RegistryKeyExists(UNINSTALL + "\\{33333333-3333-3333-3333-333333333333}"));
-            Assert.Contains("[/S]\n", File.ReadAllText(InRoot("args.txt")));
-            Assert.Contains("[]\n", File.ReadAllText(InRoot("args.txt")));
+            var uninstallerArgs = File.ReadAllText(InRoot("args.txt"));
+            Assert.Contains("[/S]\n", uninstallerArgs);
+            Assert.Contains("[]\n", uninstallerArgs);
             Assert.Contains("No installations appear to be present. Starting cleanup...", log);
         }
 
